@@ -67,7 +67,7 @@ namespace FaucetCollector.Telegram
 
 			try
 			{
-				BotClient = new TelegramBotClient(Token);
+				BotClient = new TelegramBotClient(new TelegramBotClientOptions(Token, Environment.GetEnvironmentVariable("TELEGRAM_API_URL")));
 			}
 			catch (FormatException e)
 			{
@@ -136,7 +136,7 @@ namespace FaucetCollector.Telegram
 				return null;
 
 			// This blocks the calling thread until the API answers.
-			var baseInfo = BotClient.GetMeAsync().Result;
+			var baseInfo = BotClient.GetMe().Result;
 
 			if (baseInfo == null)
 				return null;
@@ -149,7 +149,7 @@ namespace FaucetCollector.Telegram
 			if (File.Exists(SettingsFile))
 			{
 				Settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(SettingsFile));
-				BotClient = new TelegramBotClient(Settings.Token);
+				BotClient = new TelegramBotClient(new TelegramBotClientOptions(Settings.Token, Environment.GetEnvironmentVariable("TELEGRAM_API_URL")));
 
 				return true;
 			}
@@ -181,12 +181,12 @@ namespace FaucetCollector.Telegram
 			// keyboard. For example, 9000 characters go out as 4096, 4096 and 808.
 			if (message.Length <= MAX_MESSAGE_LENGTH)
 			{
-				await BotClient.SendTextMessageAsync(chatid, message, replyMarkup: rkm);
+				await BotClient.SendMessage(chatid, message, replyMarkup: rkm);
 				return;
 			}
 			
 			// Send first part of the message
-			await BotClient.SendTextMessageAsync(chatid, message.Substring(0, MAX_MESSAGE_LENGTH), replyMarkup: rkm);
+			await BotClient.SendMessage(chatid, message.Substring(0, MAX_MESSAGE_LENGTH), replyMarkup: rkm);
 
 			// Send the rest of the message
 			await SendMessageAsync(message.Substring(MAX_MESSAGE_LENGTH), chatid, rkm);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace FaucetCollector.Script.Proxy
 {
@@ -27,6 +28,15 @@ namespace FaucetCollector.Script.Proxy
     {
         public Int32 dwOption;
         public INTERNET_PER_CONN_OPTION_OptionUnion Value;
+    }
+
+    [StructLayout(LayoutKind.Explicit)]
+    public struct INTERNET_PER_CONN_OPTION_OptionUnion
+    {
+        [FieldOffset(0)]
+        public Int32 dwValue;
+        [FieldOffset(0)]
+        public IntPtr pszValue;
     }
 
     public struct INTERNET_PER_CONN_OPTION_LIST
