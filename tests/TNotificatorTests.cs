@@ -89,10 +89,11 @@ namespace FaucetCollector.Tests
         {
             using (var bot = new TNotificator(BotApiStandIn.Token))
             {
+                var saved = Saved();
                 Assert.True(bot.IsConnected);
-                Assert.Equal(BotApiStandIn.Token, Saved().Token);
-                Assert.Empty(Saved().Users);
-                Assert.Matches("^[0-9a-f]{8}$", Saved().AuthKey);
+                Assert.Equal(BotApiStandIn.Token, saved.Token);
+                Assert.Empty(saved.Users);
+                Assert.Matches("^[0-9a-f]{8}$", saved.AuthKey);
                 Assert.Equal("FaucetCollectorBot", bot.GetMe());
             }
 
