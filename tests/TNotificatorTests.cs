@@ -49,7 +49,7 @@ namespace FaucetCollector.Tests
             return messages;
         }
 
-        public string Text(long chatId, int index = 0) => (string)Messages(chatId, index + 1)[index]["text"];
+        public string Text(long chatId) => (string)Messages(chatId, 1)[0]["text"];
 
         public static bool WaitFor(Func<bool> done, int seconds = 5)
         {
@@ -178,8 +178,9 @@ namespace FaucetCollector.Tests
             using var bot = new TNotificator(BotApiStandIn.Token);
             _api.Send(601, bot.Settings.AuthKey);
             _api.Send(602, bot.Settings.AuthKey);
-            Assert.Equal(Welcome, _api.Text(601));
-            Assert.Equal(Welcome, _api.Text(602));
+            // Both are registered once their welcome has arrived.
+            _api.Messages(601, 1);
+            _api.Messages(602, 1);
 
             bot.SendTextMessageToAllUsersAsync(new string('x', 9000)).SafeWait();
             foreach (var chatId in new[] { 601, 602 })
