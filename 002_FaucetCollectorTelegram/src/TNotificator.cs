@@ -194,9 +194,9 @@ namespace FaucetCollector.Telegram
 
 		private string ConvertToString(object value)
 		{
-			// Integers go through unchanged, and bools become available or unavailable. Any other
-			// value whose text is empty becomes a no-answer reply.
-			var type = value.GetType();
+			// Integers go through unchanged, and bools become available or unavailable. Null, or any
+			// other value whose text is empty, becomes a no-answer reply.
+			var type = value?.GetType();
 			if (type == typeof(int))
 				return value.ToString();
 			else if (type == typeof(bool))
@@ -208,7 +208,7 @@ namespace FaucetCollector.Telegram
 					return "Доступно";
 			}
 
-			var textValue = value.ToString();
+			var textValue = value?.ToString();
 
 			if (!string.IsNullOrEmpty(textValue))
 				return textValue;
