@@ -283,28 +283,24 @@ namespace FaucetCollector.Telegram
 			if(StoragedMethods.Count == 0 )
 				return null;
 
-			int MaxButtonInRow = 2;
-			int ver = MaxButtonInRow;
-
-			var st = StoragedMethods;
+			int buttonsInRow = 2;
 
 			// Buttons per row start at 2 and grow until integer division gives at most 4 rows. For
 			// example, 10 actions give 10/2 = 5, which is more than 4, so 3 per row gives rows of
 			// 3, 3, 3 and 1.
-			while (st.Count / ver > 4)
-				ver++;
+			while (StoragedMethods.Count / buttonsInRow > 4)
+				buttonsInRow++;
 
-			List<KeyboardButton> buttons;
 			var buttonsList = new List<KeyboardButton[]>();
-			buttons = new List<KeyboardButton>();
+			var buttons = new List<KeyboardButton>();
 
-			for (int i = 0; i < st.Count; i++)
+			for (int i = 0; i < StoragedMethods.Count; i++)
 			{
-				buttons.Add(new KeyboardButton(st.Keys.ElementAt(i)));
+				buttons.Add(new KeyboardButton(StoragedMethods.Keys.ElementAt(i)));
 
-				// A row closes after every ver-th button or at the last button, so the final row
+				// A row closes after every buttonsInRow-th button or at the last button, so the final row
 				// may be shorter.
-				if((i != 0 && (i + 1) % ver == 0) || i == st.Count - 1)
+				if((i != 0 && (i + 1) % buttonsInRow == 0) || i == StoragedMethods.Count - 1)
 				{
 					buttonsList.Add(buttons.ToArray());
 					buttons = new List<KeyboardButton>();
